@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Input;
-using RedisAssistant.Data;
 using RedisAssistant.Models;
 using RedisAssistant.Services;
 using RedisAssistant.Utils;
@@ -90,7 +89,7 @@ namespace RedisAssistant.Views
                         SearchTextBox.Clear();
                         if (viewModel.BackgroundRunning)
                         {
-                            viewModel.Msg = Resources.TerminatingSearch;
+                            viewModel.Msg = Properties.Resources.TerminatingSearch;
                             _cts?.Cancel();
                             while (!_cts!.IsCancellationRequested)
                             {
@@ -154,7 +153,7 @@ namespace RedisAssistant.Views
             {
                 viewModel.BackgroundRunning = true;
                 viewModel.TotalKeys = 0;
-                viewModel.Msg = Resources.SearchTaskRunning;
+                viewModel.Msg = Properties.Resources.SearchTaskRunning;
                 while (loop)
                 {
                     if (token.IsCancellationRequested)
@@ -194,7 +193,7 @@ namespace RedisAssistant.Views
                 // The flag is always cleared so that a failed run does not block the next search
                 // or delete.
                 viewModel.BackgroundRunning = false;
-                viewModel.Msg = Resources.SearchCompleted;
+                viewModel.Msg = Properties.Resources.SearchCompleted;
             }
         }
 
@@ -204,7 +203,7 @@ namespace RedisAssistant.Views
             try
             {
                 viewModel.BackgroundRunning = true;
-                viewModel.Msg = Resources.DeleteTaskRunning;
+                viewModel.Msg = Properties.Resources.DeleteTaskRunning;
                 var dbNumber = viewModel.SelectedDbNumber;
                 // Only the keys currently listed are deleted. Nothing is rescanned, so keys
                 // created after the search are kept.
@@ -230,7 +229,7 @@ namespace RedisAssistant.Views
             finally
             {
                 viewModel.BackgroundRunning = false;
-                viewModel.Msg = $"{size} {Resources.keysDeleted}";
+                viewModel.Msg = $"{size} {Properties.Resources.keysDeleted}";
             }
         }
     }

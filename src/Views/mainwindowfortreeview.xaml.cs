@@ -199,6 +199,16 @@ namespace RedisAssistant.Views
         }
         
         
+        private void DeleteKeysButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (_mainViewModel.TabViewModels[_mainViewModel.SelectedIndex] is ServerTabViewModel serverTabViewModel)
+            {
+                var deleteKeysWindow = new DeleteKeysWindow { Owner = this };
+                deleteKeysWindow.Init(serverTabViewModel);
+                deleteKeysWindow.ShowDialog();
+            }
+        }
+
         private void KeySearchBox_OnKeyDown(object sender, KeyEventArgs e)
         {
             // Enter reloads keys using the box text as the pattern. Escape only clears the text
@@ -587,8 +597,9 @@ namespace RedisAssistant.Views
         private void Selector_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // This event can fire while InitializeComponent is still running, before
-            // _mainViewModel is assigned, so the null check is needed.
-            if (_mainViewModel != null)
+            // _mainViewModel is assigned, so the null check is needed. Selection changes of the
+            // lists and tabs inside a tab bubble up here too and are not a switch of the main tab.
+            if (_mainViewModel != null && e.OriginalSource == sender)
             {
                 if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex <= _mainViewModel.TabViewModels.Count)
                 {

@@ -1,0 +1,4 @@
+using System.Windows;
+
+[assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
+[assembly: log4net.Config.XmlConfigurator(ConfigFile = "log4net.config")]
