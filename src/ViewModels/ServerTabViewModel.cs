@@ -17,7 +17,7 @@ namespace RedisAssistant.ViewModels
     /// <summary>
     /// A tab connected to one server: its databases and keys, and the value of the selected key.
     /// </summary>
-    public class ServerTabViewModel : TabViewModel
+    public partial class ServerTabViewModel : TabViewModel
     {
         private static readonly ILog Logger = LogManager.GetLogger(typeof(ServerTabViewModel));
         private readonly BackgroundWorker _bgLoadKeysBackgroundWorker;
@@ -61,6 +61,7 @@ namespace RedisAssistant.ViewModels
             DeleteKeyCommand = new RelayCommand(_ => Run(DeleteKey));
             LoadMoreItemsCommand = new RelayCommand(_ => Run(() => LoadSelectedKey(false)));
             ReloadItemsCommand = new RelayCommand(_ => Run(() => LoadSelectedKey(true)));
+            InitItemCommands();
         }
 
         public ICommand LoadMoreKeysCommand { get; }
