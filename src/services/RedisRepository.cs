@@ -1119,9 +1119,9 @@ namespace RedisAssistant.services
                     rArgs[i] = args[i];
                 }
             }
-            // The hex hash text is sent as UTF-8 bytes, and the byte[] overload runs it as
-            // EVALSHA.
-            return database.ScriptEvaluate(Encoding.UTF8.GetBytes(hash), rKeys, rArgs);
+            // The byte[] overload takes the 20 raw bytes of the SHA1 that the hex text spells, and
+            // runs it as EVALSHA.
+            return database.ScriptEvaluate(Convert.FromHexString(hash.Trim()), rKeys, rArgs);
         }
 
         public void SetTtl(int dbNumber, byte[] key, long ttl)

@@ -14,7 +14,7 @@ namespace RedisAssistant.CustomControls.Pages
     /// </summary>
     public partial class DashboardPage : Page
     {
-        private readonly RedisModel _monitorRedisModel;
+        private readonly RedisModel _monitorRedisModel = new RedisModel();
         private Timer _timer;
 
         private static readonly ILog Logger = LogManager.GetLogger(typeof(App));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -11,6 +12,49 @@ using RedisAssistant.ViewModels;
 
 namespace RedisAssistant.CustomControls.Pages
 {
+    /// <summary>
+    /// The pub/sub page: publish, subscribe and stop, and the channel list. Each server tab keeps
+    /// its own messages and subscription.
+    /// </summary>
+    public partial class MessagePage : UserControl
+    {
+        private static readonly ConditionalWeakTable<ServerTabViewModel, MessagePageViewModel> ViewModels = new();
+
+        public MessagePageViewModel MessagePageViewModel { get; private set; }
+
+        public MessagePage()
+        {
+            InitializeComponent();
+            DataContextChanged += (sender, e) =>
+            {
+                if (e.NewValue is ServerTabViewModel serverTabViewModel)
+                {
+                    Root.DataContext = MessagePageViewModel = ViewModels.GetValue(serverTabViewModel, _ => new MessagePageViewModel());
+                }
+            };
+        }
+
+        private void PublishButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            MessagePageViewModel.PublishMessage((ServerTabViewModel)DataContext);
+        }
+
+        private void SubscribeButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            MessagePageViewModel.SubscribeMessage((ServerTabViewModel)DataContext);
+        }
+
+        private void StopButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            MessagePageViewModel.StopSubscribeMessage();
+        }
+
+        private void RefreshButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            MessagePageViewModel.RefreshChannels((ServerTabViewModel)DataContext);
+        }
+    }
+
     /// <summary>
     /// Runs publish, subscribe and channel refresh each on its own BackgroundWorker, so at most one
     /// of each runs at a time, and shows each busy state through a flag property.

@@ -1,0 +1,83 @@
+using System.Linq;
+using RedisAssistant.CustomControls.Pages;
+using RedisAssistant.Services;
+using StackExchange.Redis;
+using Xunit;
+
+namespace RedisAssistant.Tests
+{
+    /// <summary>
+    /// The Lua, pub/sub and memory analysis pages, through the calls they make below WPF.
+    /// </summary>
+    public class PageTests
+    {
+        [Fact]
+        public void LuaEvalLoadEvalShaExistsAndFlush()
+        {
+            var service = new RedisDetailService(Servers.Standalone);
+            var key = Servers.Prefix() + "k";
+            Servers.Db().StringSet(key, "stored");
+            const string script = "return {redis.call('get', KEYS[1]), ARGV[1], ARGV[2]}";
+
+            var eval = (string[])service.Eval(0, script, new[] { key }, new[] { "a", "b" });
+            var sha = service.ScriptLoad(0, script);
+            var evalSha = (string[])service.Evalsha(0, sha, new[] { key }, new[] { "c", "d" });
+            var exists = (long[])service.ScriptExists(sha);
+            service.ScriptFlush();
+            var existsAfterFlush = (long[])service.ScriptExists(sha);
+
+            Assert.Equal(new[] { "stored", "a", "b" }, eval);
+            Assert.Matches("^[0-9a-f]{40}$", sha);
+            Assert.Equal(new[] { "stored", "c", "d" }, evalSha);
+            Assert.Equal(new[] { 1L }, exists);
+            Assert.Equal(new[] { 0L }, existsAfterFlush);
+            service.Close();
+        }
+
+        [Fact]
+        public void PubSubReceivesPublishedMessagesListsChannelsAndStops()
+        {
+            var channel = Servers.Prefix() + "ch";
+            var tab = Servers.Connect(Servers.Standalone);
+            var page = new MessagePageViewModel { Channel = channel };
+            var direct = Servers.Db().Multiplexer.GetServer($"127.0.0.1:{Servers.Port}");
+
+            page.SubscribeMessage(tab);
+            Servers.WaitUntil(() => direct.SubscriptionSubscriberCount(RedisChannel.Literal(channel)) == 1);
+            page.Message = "hello";
+            page.PublishMessage(tab);
+            Servers.WaitUntil(() => page.MessageModels.Count == 1);
+            page.RefreshChannels(tab);
+            Servers.WaitUntil(() => !page.RefreshingChannel && page.ChannelModels.Any(c => c.Name == channel));
+            page.StopSubscribeMessage();
+            Servers.WaitUntil(() => !page.Subscribing);
+
+            var message = page.MessageModels[0];
+            Assert.Equal((channel, "hello", 0), (message.Channel, message.Value, message.Order));
+            Assert.Equal(0, direct.SubscriptionSubscriberCount(RedisChannel.Literal(channel)));
+        }
+
+        [Fact]
+        public void MemoryAnalysisReadsEachKeysSizeAndEncodingAndTheTotal()
+        {
+            var prefix = Servers.Prefix();
+            var db = Servers.Db();
+            db.StringSet(prefix + "s", "v");
+            db.StringSet(prefix + "n", 12345);
+            db.HashSet(prefix + "h", "f", "x");
+            var tab = Servers.Connect(Servers.Standalone);
+            var page = new MemoryAnalysisViewModel();
+
+            page.StartAnalysis(tab, prefix + "*");
+            Servers.WaitUntil(() => page.StartAnalysisButtonEnabled && page.RedisKeyModels.Count == 3);
+
+            var encodings = page.RedisKeyModels.ToDictionary(k => k.StringName.Substring(prefix.Length), k => k.Encoding);
+            Assert.Equal("embstr", encodings["s"]);
+            Assert.Equal("int", encodings["n"]);
+            Assert.Contains(encodings["h"], new[] { "listpack", "ziplist" });
+            Assert.All(page.RedisKeyModels, k => Assert.True(k.Size > 0));
+            Assert.Equal(page.RedisKeyModels.Sum(k => k.Size), page.TotalMemorySize);
+            Assert.False(page.StopAnalysisButtonEnabled);
+        }
+    }
+}
