@@ -517,6 +517,8 @@ public class CopyKeyViewModel : INotifyPropertyChanged, IDisposable
                 {
                     break;
                 }
+                // Each page lists only its own keys, so no key is copied twice.
+                keyList.Clear();
                 keyCursor = sourceRedisDetailService.SearchPageKeys(SourceDbNumber, keyCursor, _searchPageSize, keyList, KeyPattern);
                 foreach (var key in keyList)
                 {
@@ -647,6 +649,7 @@ public class CopyKeyViewModel : INotifyPropertyChanged, IDisposable
         {
             // The cursor is stored before the page is written. The page that returns a negative
             // cursor is therefore still copied, and the while ends afterwards.
+            hashItems.Clear();
             redisHashModel.Cursor = source.PageHKeys(sourceDbNumber, redisHashModel.Name, redisHashModel.Cursor, _searchPageSize, hashItems, "*");
             foreach (var hashItem in hashItems)
             {
@@ -667,6 +670,7 @@ public class CopyKeyViewModel : INotifyPropertyChanged, IDisposable
         var setItems = new List<SetItem>();
         while (redisSetModel.Cursor >= 0)
         {
+            setItems.Clear();
             redisSetModel.Cursor = source.PageSets(sourceDbNumber, redisSetModel.Name, redisSetModel.Cursor, _searchPageSize, setItems, "*");
             foreach (var setItem in setItems)
             {
@@ -687,6 +691,7 @@ public class CopyKeyViewModel : INotifyPropertyChanged, IDisposable
         var listItems = new List<ListItem>();
         while (redisListModel.Cursor >= 0)
         {
+            listItems.Clear();
             redisListModel.Cursor = source.PageLists(sourceDbNumber, redisListModel.Name, redisListModel.Cursor, _searchPageSize, listItems);
             foreach (var listItem in listItems)
             {
@@ -709,6 +714,7 @@ public class CopyKeyViewModel : INotifyPropertyChanged, IDisposable
         {
             // Each member is written with its own score, so the target holds the same scores as
             // the source.
+            zsetItems.Clear();
             redisZSetModel.Cursor = source.PageZSet(sourceDbNumber, redisZSetModel.Name, redisZSetModel.Cursor, _searchPageSize, zsetItems, "*", false);
             foreach (var zsetItem in zsetItems)
             {

@@ -82,7 +82,8 @@ namespace RedisAssistant.Tests
             Assert.Equal(new[] { p + "d" }, tab.Keys.Select(k => k.StringName));
             Assert.Equal(1, tab.TotalKeys);
             Assert.Null(tab.SelectedKey);
-            Assert.Equal(1, Servers.Db().KeyExists(new RedisKey[] { p + "a", p + "b", p + "c", p + "d" }));
+            // DeleteKey sends its deletes fire-and-forget.
+            Servers.WaitUntil(() => Servers.Db().KeyExists(new RedisKey[] { p + "a", p + "b", p + "c", p + "d" }) == 1);
         }
     }
 }
