@@ -45,9 +45,10 @@ namespace RedisAssistant.ViewModels
             SearchPageSize = Settings.Default.SearchPageSize <= 0 ? 500 : Settings.Default.SearchPageSize;
             RedisDetailService = new RedisDetailService(redisModel);
             Version = RedisDetailService.Version().ToString();
-            var info = RedisDetailService.ServerInfo().SelectMany(g => g).ToList();
-            Role = info.FirstOrDefault(p => p.Key == "role").Value;
-            IsCluster = info.FirstOrDefault(p => p.Key == "redis_mode").Value == "cluster";
+            var info = new RedisModel();
+            RedisDetailService.GetRedisModelForMonitor(redisModel, info);
+            Role = info.RedisReplicationModel.Role;
+            IsCluster = info.RedisServerDetailModel.RedisMode == "cluster";
             var databases = IsCluster ? 1 : RedisDetailService.DbSize();
             for (var i = 0; i < databases; i++)
             {
