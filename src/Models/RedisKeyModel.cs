@@ -116,6 +116,15 @@ namespace RedisAssistant.Models
         }
     }
 
+    /// <summary>
+    /// A folder of the key tree: one ':'-separated part of the names of the keys and folders in it.
+    /// </summary>
+    public class KeyFolderModel
+    {
+        public string Name { get; set; }
+        public ObservableCollection<object> Children { get; } = new ObservableCollection<object>();
+    }
+
     public class RedisStreamModel : RedisCollectionModel<StreamItem>
     {
         /// <summary>

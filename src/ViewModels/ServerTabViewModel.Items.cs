@@ -233,6 +233,7 @@ namespace RedisAssistant.ViewModels
             worker.RunWorkerCompleted += (sender, e) =>
             {
                 MainViewModel.DecreaseWorker();
+                running(false);
                 if (e.Error != null)
                 {
                     Logger.Error(e.Error);
@@ -248,7 +249,6 @@ namespace RedisAssistant.ViewModels
                     UpdateRedisKeyModelTtl(key);
                     Reload(key);
                 }
-                running(false);
             };
             running(true);
             MainViewModel.IncreaseWorker();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
 using System.Net;
@@ -54,6 +55,7 @@ namespace RedisAssistant.ViewModels
             {
                 Databases.Add(new DatabaseModel { Number = i });
             }
+            Keys.CollectionChanged += Keys_CollectionChanged;
             _bgLoadKeysBackgroundWorker = new BackgroundWorker();
             _bgLoadKeysBackgroundWorker.DoWork += _bgLoadKeysBackgroundWorker_DoWork;
             _bgLoadKeysBackgroundWorker.RunWorkerCompleted += _bgLoadKeysBackgroundWorker_RunWorkCompleted;
@@ -100,6 +102,12 @@ namespace RedisAssistant.ViewModels
         public bool IsCluster { get; }
         public ObservableCollection<DatabaseModel> Databases { get; } = new ObservableCollection<DatabaseModel>();
         public ObservableCollection<RedisKeyModel> Keys { get; } = new ObservableCollection<RedisKeyModel>();
+
+        /// <summary>
+        /// The listed keys as a tree: a key sits in one folder for each part of its name before its
+        /// last ':'.
+        /// </summary>
+        public ObservableCollection<object> KeyTree { get; } = new ObservableCollection<object>();
 
         /// <summary>
         /// Choosing another database lists its keys with the current pattern.
@@ -235,6 +243,63 @@ namespace RedisAssistant.ViewModels
                 }
             }
             LoadingKeyFromRedis = false;
+        }
+
+        private void Keys_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            if (e.Action == NotifyCollectionChangedAction.Reset)
+            {
+                KeyTree.Clear();
+                return;
+            }
+            foreach (RedisKeyModel key in e.OldItems ?? Array.Empty<RedisKeyModel>())
+            {
+                RemoveFromTree(KeyTree, key);
+            }
+            foreach (RedisKeyModel key in e.NewItems ?? Array.Empty<RedisKeyModel>())
+            {
+                AddToTree(key);
+            }
+        }
+
+        private void AddToTree(RedisKeyModel key)
+        {
+            var children = KeyTree;
+            var parts = key.StringName.Split(':');
+            foreach (var part in parts.Take(parts.Length - 1))
+            {
+                var folder = children.OfType<KeyFolderModel>().FirstOrDefault(f => f.Name == part);
+                if (folder == null)
+                {
+                    folder = new KeyFolderModel { Name = part };
+                    children.Add(folder);
+                }
+                children = folder.Children;
+            }
+            children.Add(key);
+        }
+
+        /// <summary>
+        /// Takes the key out of the tree and drops the folders it leaves empty.
+        /// </summary>
+        private static bool RemoveFromTree(ObservableCollection<object> children, RedisKeyModel key)
+        {
+            if (children.Remove(key))
+            {
+                return true;
+            }
+            foreach (var folder in children.OfType<KeyFolderModel>().ToList())
+            {
+                if (RemoveFromTree(folder.Children, key))
+                {
+                    if (folder.Children.Count == 0)
+                    {
+                        children.Remove(folder);
+                    }
+                    return true;
+                }
+            }
+            return false;
         }
 
         /// <summary>
@@ -459,7 +524,12 @@ namespace RedisAssistant.ViewModels
         {
             var newName = Encoding.UTF8.GetBytes(newKeyName);
             RedisDetailService.RenameKey(SelectedDbNumber, redisKeyModel.Name, newName);
+            var listed = RemoveFromTree(KeyTree, redisKeyModel);
             redisKeyModel.Name = newName;
+            if (listed)
+            {
+                AddToTree(redisKeyModel);
+            }
         }
 
         public override void Close()

@@ -19,6 +19,8 @@ namespace RedisAssistant.services
         private readonly string _host;
         private readonly int _port;
         private readonly ConnectionMultiplexer _redis;
+        private readonly ConfigurationOptions _config;
+        private ConnectionMultiplexer _killRedis;
         private string _password;
         private readonly string _serviceName;
         private static readonly ILog Log = log4net.LogManager.GetLogger(typeof(RedisRepository));
@@ -93,6 +95,7 @@ namespace RedisAssistant.services
             config.SyncTimeout = 10000;
             config.AsyncTimeout = 20000;
             config.DefaultDatabase = databaseNumber;
+            _config = config;
 #pragma warning disable CA1416 // Validate platform compatibility
             _redis = ConnectionMultiplexer.Connect(config);
 #pragma warning restore CA1416 // Validate platform compatibility
@@ -101,6 +104,7 @@ namespace RedisAssistant.services
         public void Close()
         {
             _redis.Close();
+            _killRedis?.Close();
         }
 
         public IGrouping<string, KeyValuePair<string, string>>[] ServerInfo(string? section = null)
@@ -1072,16 +1076,41 @@ namespace RedisAssistant.services
                     rArgs[i] = args[i];
                 }
             }
+            OpenKillConnection();
             return database.ScriptEvaluate(luaScript, rKeys, rArgs);
         }
         public RedisResult ScriptFlush()
         {
             return Execute("script flush");
         }
+        /// <summary>
+        /// Once a script has run, the kill goes on the connection of its own opened for it: the shared
+        /// connection waits for the running script, so Redis would read a kill sent on it only after
+        /// the script ends.
+        /// </summary>
         public RedisResult ScriptKill()
         {
-            return Execute("script kill");
+            return _killRedis == null
+                ? Execute("script kill")
+                : _killRedis.GetServer(_killRedis.GetEndPoints()[0]).Execute("script", "kill");
         }
+
+        /// <summary>
+        /// Opens, before a script runs, a second connection to the server that Execute reaches. It
+        /// can't be opened once the script runs: Redis then answers a new connection with BUSY.
+        /// </summary>
+        private void OpenKillConnection()
+        {
+            if (_killRedis == null)
+            {
+                var config = _config.Clone();
+                config.ServiceName = null;
+                config.EndPoints.Clear();
+                config.EndPoints.Add(!string.IsNullOrEmpty(_serviceName) ? MasterEndPoint : _redis.GetServer(_host, _port).EndPoint);
+                _killRedis = ConnectionMultiplexer.Connect(config);
+            }
+        }
+
         public RedisResult ScriptExists(string hash)
         {
             return Execute("script exists " + hash);
@@ -1119,6 +1148,7 @@ namespace RedisAssistant.services
                     rArgs[i] = args[i];
                 }
             }
+            OpenKillConnection();
             // The byte[] overload takes the 20 raw bytes of the SHA1 that the hex text spells, and
             // runs it as EVALSHA.
             return database.ScriptEvaluate(Convert.FromHexString(hash.Trim()), rKeys, rArgs);

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using RedisAssistant.Models;
 using StackExchange.Redis;
@@ -58,6 +60,29 @@ namespace RedisAssistant.Tests
             Assert.Equal(p + "new", key.StringName);
             Assert.False(Servers.Db().KeyExists(p + "old"));
             Assert.Equal("v", Servers.Db().StringGet(p + "new").ToString());
+        }
+
+        [Fact]
+        public void TheKeyTreeGroupsNamesByColonAndFollowsRenameAndDelete()
+        {
+            var p = Servers.Prefix().TrimEnd(':');
+            foreach (var name in new[] { "", ":a:x", ":a:y", ":b" })
+            {
+                Servers.Db().StringSet(p + name, "v");
+            }
+            var tab = Servers.Connect(Servers.Standalone);
+            Servers.LoadKeys(tab, true, p + "*");
+            string Tree(IEnumerable<object> nodes) => string.Join(" ", nodes
+                .Select(n => n is KeyFolderModel f ? $"{f.Name}{{{Tree(f.Children)}}}" : ((RedisKeyModel)n).StringName)
+                .OrderBy(s => s, StringComparer.Ordinal));
+
+            Assert.Equal($"{p} {p}{{a{{{p}:a:x {p}:a:y}} {p}:b}}", Tree(tab.KeyTree));
+
+            tab.RenameKey(tab.Keys.Single(k => k.StringName == p + ":b"), p + ":a:z");
+            tab.LoadKey(tab.Keys.Single(k => k.StringName == p), true);
+            tab.DeleteKey();
+
+            Assert.Equal($"{p}{{a{{{p}:a:x {p}:a:y {p}:a:z}}}}", Tree(tab.KeyTree));
         }
 
         [Fact]

@@ -51,9 +51,11 @@ namespace RedisAssistant.Tests
             var set = Select<RedisSetModel>(Key("set"), tab);
             Assert.Equal(new[] { "m1", "m2" }, set.Items.Select(i => i.StringValue).OrderBy(s => s));
 
-            var zset = (RedisZSetModel)Key("z");
+            var zset = Select<RedisZSetModel>(Key("z"), tab);
+            Assert.Equal(string.Empty, Assert.Single(zset.Items).Lon);
+            // The panel's geo check box sets LoadLonLat and shows the key again from its first page.
             zset.LoadLonLat = true;
-            Select<RedisZSetModel>(zset, tab);
+            tab.ReloadItemsCommand.Execute(null);
             var member = Assert.Single(zset.Items);
             Assert.Equal("Palermo", member.StringValue);
             Assert.Equal("13.36", member.Lon);

@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Threading.Tasks;
 using RedisAssistant.CustomControls.Pages;
 using RedisAssistant.Services;
 using StackExchange.Redis;
@@ -32,6 +34,31 @@ namespace RedisAssistant.Tests
             Assert.Equal(new[] { 1L }, exists);
             Assert.Equal(new[] { 0L }, existsAfterFlush);
             service.Close();
+        }
+
+        [Fact]
+        public void StopKillsARunningScriptWhoseEvalShowsItWasKilled()
+        {
+            var tab = Servers.Connect(Servers.Standalone);
+            var service = tab.RedisDetailService;
+            var eval = Task.Run(() => service.Eval(0, "while true do end", null, null));
+
+            // Redis takes a kill once the script has run past its busy threshold; before, it answers
+            // NOTBUSY, and a kill sent just as the script starts waits behind it.
+            Servers.WaitUntil(() =>
+            {
+                try
+                {
+                    return service.ScriptKill().ToString() == "OK";
+                }
+                catch (Exception e) when (e is RedisServerException or RedisTimeoutException)
+                {
+                    return false;
+                }
+            });
+
+            var killed = Assert.ThrowsAny<RedisServerException>(() => eval.GetAwaiter().GetResult());
+            Assert.Contains("killed", killed.Message);
         }
 
         [Fact]
