@@ -528,6 +528,11 @@ public class CopyKeyViewModel : INotifyPropertyChanged, IDisposable
                         // CancellationPending on its next check and stops scanning.
                         break;
                     }
+                    // Without ReplaceKey, a key the target already holds is left as it is.
+                    if (!ReplaceKey && targetRedisDetailService.KeyExist(TargetDbNumber, key.Name))
+                    {
+                        continue;
+                    }
                     // Keys whose type matches none of these cases are not copied, but they are
                     // still reported as progress below.
                     switch (key.Type)
@@ -566,6 +571,7 @@ public class CopyKeyViewModel : INotifyPropertyChanged, IDisposable
             Logger.Error(exception);
             Message = "发生错误：" + exception.Message;
             MessageColor = _errorColor;
+            e.Result = Message;
         }
         finally
         {
@@ -613,8 +619,10 @@ public class CopyKeyViewModel : INotifyPropertyChanged, IDisposable
         {
             spend = 0;
         }
-        Message = $"执行完毕，耗时 {spend} ms";
-        MessageColor = _successColor;
+        // A failed copy shows its error again, since progress reported before the failure may
+        // have replaced it.
+        Message = e.Result as string ?? $"执行完毕，耗时 {spend} ms";
+        MessageColor = e.Result == null ? _successColor : _errorColor;
         // 重新检查命令的可执行状态
         CommandManager.InvalidateRequerySuggested();
     }

@@ -55,8 +55,10 @@ namespace RedisAssistant.Views
                 // Closing is refused while a copy is running.
                 e.Cancel = true;
             }
-
-            _copyKeyViewModel?.Dispose();
+            else
+            {
+                _copyKeyViewModel?.Dispose();
+            }
 
             base.OnClosing(e);
         }

@@ -149,6 +149,7 @@ namespace RedisAssistant.Views
             // 每页大小
             int pageSize = Settings.Default.SearchPageSize <= 0 ? 500 : Settings.Default.SearchPageSize;
             var keyList = new List<RedisKeyModel>();
+            string? error = null;
             try
             {
                 viewModel.BackgroundRunning = true;
@@ -184,22 +185,24 @@ namespace RedisAssistant.Views
             }
             catch (Exception exception)
             {
-                // Errors are only logged, including a cancellation that stops Task.Run before it
-                // starts. The completed message is still shown.
+                // Errors, including a cancellation that stops Task.Run before it starts, are
+                // logged and shown in place of the completed message.
                 Logger.Error(exception);
+                error = exception.Message;
             }
             finally
             {
                 // The flag is always cleared so that a failed run does not block the next search
                 // or delete.
                 viewModel.BackgroundRunning = false;
-                viewModel.Msg = Properties.Resources.SearchCompleted;
+                viewModel.Msg = error ?? Properties.Resources.SearchCompleted;
             }
         }
 
         private async Task DeleteKeysAsync(RedisDetailService service, DeleteKeysWindowViewModel viewModel, CancellationToken token)
         {
             var size = 0;
+            string? error = null;
             try
             {
                 viewModel.BackgroundRunning = true;
@@ -225,11 +228,12 @@ namespace RedisAssistant.Views
             catch (Exception exception)
             {
                 Logger.Error(exception);
+                error = exception.Message;
             }
             finally
             {
                 viewModel.BackgroundRunning = false;
-                viewModel.Msg = $"{size} {Properties.Resources.keysDeleted}";
+                viewModel.Msg = error ?? $"{size} {Properties.Resources.keysDeleted}";
             }
         }
     }

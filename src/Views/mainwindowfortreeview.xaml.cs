@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -23,7 +24,7 @@ namespace RedisAssistant.Views
         private readonly MainViewModel _mainViewModel;
         /// <summary>
         /// This cache is static, so it is shared by every instance of this window and lasts for the
-        /// whole process. Entries are only added here and are never removed.
+        /// whole process. Entries are added or replaced here and are never removed.
         /// </summary>
         public static readonly System.Collections.Generic.Dictionary<string, Page> Pages = new System.Collections.Generic.Dictionary<string, Page>();
 
@@ -213,7 +214,7 @@ namespace RedisAssistant.Views
         {
             // Enter reloads keys using the box text as the pattern. Escape only clears the text
             // and does not reload. Other tab types ignore both keys.
-            if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex <= _mainViewModel.TabViewModels.Count)
+            if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex < _mainViewModel.TabViewModels.Count)
             {
                 if (_mainViewModel.TabViewModels[_mainViewModel.SelectedIndex] is ServerTabViewModel serverTabViewModel)
                 {
@@ -235,7 +236,7 @@ namespace RedisAssistant.Views
 
         private void KeyListBox_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex <= _mainViewModel.TabViewModels.Count)
+            if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex < _mainViewModel.TabViewModels.Count)
             {
                 if (_mainViewModel.TabViewModels[_mainViewModel.SelectedIndex] is ServerTabViewModel serverTabViewModel)
                 {
@@ -295,7 +296,7 @@ namespace RedisAssistant.Views
         {
             if (sender is ListBox listBox)
             {
-                if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex <= _mainViewModel.TabViewModels.Count)
+                if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex < _mainViewModel.TabViewModels.Count)
                 {
                     if (_mainViewModel.TabViewModels[_mainViewModel.SelectedIndex] is ServerTabViewModel serverTabViewModel)
                     {
@@ -360,7 +361,7 @@ namespace RedisAssistant.Views
         {
             if (sender is KeyTreeView treeView)
             {
-                if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex <= _mainViewModel.TabViewModels.Count)
+                if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex < _mainViewModel.TabViewModels.Count)
                 {
                     if (_mainViewModel.TabViewModels[_mainViewModel.SelectedIndex] is ServerTabViewModel serverTabViewModel)
                     {
@@ -435,7 +436,7 @@ namespace RedisAssistant.Views
         {
             if (sender is Grid textBlock)
             {
-                if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex <= _mainViewModel.TabViewModels.Count)
+                if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex < _mainViewModel.TabViewModels.Count)
                 {
                     if (_mainViewModel.TabViewModels[_mainViewModel.SelectedIndex] is ServerTabViewModel serverTabViewModel)
                     {
@@ -500,7 +501,7 @@ namespace RedisAssistant.Views
                     string newKeyName = textBox.Text;
                     if (!newKeyName.Equals(keyModel.Name))
                     {
-                        if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex <= _mainViewModel.TabViewModels.Count)
+                        if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex < _mainViewModel.TabViewModels.Count)
                         {
                             if (_mainViewModel.TabViewModels[_mainViewModel.SelectedIndex] is ServerTabViewModel serverTabViewModel)
                             {
@@ -548,7 +549,7 @@ namespace RedisAssistant.Views
             {
                 if (listBox.SelectedItem is RedisModel redisModel)
                 {
-                    if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex <= _mainViewModel.TabViewModels.Count)
+                    if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex < _mainViewModel.TabViewModels.Count)
                     {
                         // A double-clicked favorite connects only when the current tab is the home
                         // tab.
@@ -571,18 +572,17 @@ namespace RedisAssistant.Views
                     // dashboard. Other indexes do not navigate the frame.
                     if (tabControl.SelectedIndex == 5)
                     {
-                        if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex <= _mainViewModel.TabViewModels.Count)
+                        if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex < _mainViewModel.TabViewModels.Count)
                         {
                             if (_mainViewModel.TabViewModels[_mainViewModel.SelectedIndex] is ServerTabViewModel serverTabViewModel)
                             {
-                                // Dashboard pages are cached by connection name. For a connection
-                                // named "local", the key is "local" + Separator + "DashboardPage".
-                                // Two tabs with the same connection name share one page, built
-                                // with the view model of the first tab that opened it.
-                                string key = serverTabViewModel.RedisModel.Name + StaticValue.Separator + "DashboardPage";
-                                if (!Pages.ContainsKey(key))
+                                // Dashboard pages are cached per server tab: the key holds the
+                                // connection name and the tab's identity, and a cached page is
+                                // only shown for the tab view model it was built with.
+                                string key = serverTabViewModel.RedisModel.Name + StaticValue.Separator + RuntimeHelpers.GetHashCode(serverTabViewModel) + StaticValue.Separator + "DashboardPage";
+                                if (!Pages.ContainsKey(key) || Pages[key].DataContext != serverTabViewModel)
                                 {
-                                    Pages.Add(key, new DashboardPage(serverTabViewModel));
+                                    Pages[key] = new DashboardPage(serverTabViewModel);
                                 }
 
                                 Page page = Pages[key];
@@ -601,7 +601,7 @@ namespace RedisAssistant.Views
             // lists and tabs inside a tab bubble up here too and are not a switch of the main tab.
             if (_mainViewModel != null && e.OriginalSource == sender)
             {
-                if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex <= _mainViewModel.TabViewModels.Count)
+                if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex < _mainViewModel.TabViewModels.Count)
                 {
                     if (_mainViewModel.TabViewModels[_mainViewModel.SelectedIndex] is ServerTabViewModel serverTabViewModel)
                     {

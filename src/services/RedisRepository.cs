@@ -364,9 +364,9 @@ namespace RedisAssistant.services
         public bool SetItemExist(int dbNumber, byte[] key, byte[] setItem)
         {
             var database = _redis.GetDatabase(dbNumber);
-            // The member is passed as a SCAN pattern, so glob characters such as * or ? in it can
-            // match other members.
-            if (database.SetScan(key, setItem)?.Any() == true)
+            // The member is looked up as it is, so glob characters such as * or ? in it match
+            // nothing else.
+            if (database.SetContains(key, setItem))
             {
                 return true;
             }
@@ -374,12 +374,12 @@ namespace RedisAssistant.services
         }
 
         /// <summary>
-        /// This uses the same pattern-based lookup as SetItemExist.
+        /// Like SetItemExist, the member is looked up as it is: only a member has a score.
         /// </summary>
         public bool ZSetItemExist(int dbNumber, byte[] key, byte[] zsetItem)
         {
             var database = _redis.GetDatabase(dbNumber);
-            if (database.SortedSetScan(key, zsetItem)?.Any() == true)
+            if (database.SortedSetScore(key, zsetItem) != null)
             {
                 return true;
             }
@@ -627,22 +627,15 @@ namespace RedisAssistant.services
         public List<long> KeysSize(int dbNumber, List<RedisKeyModel> keys, BackgroundWorker backgroundWorker)
         {
             var results = new List<long>();
-            IServer server;
-            if (!string.IsNullOrEmpty(_serviceName))
-            {
-                server = _redis.GetServer(MasterEndPoint);
-            }
-            else
-            {
-                server = _redis.GetServer(_host, _port);
-            }
+            // The command runs in dbNumber, and the key as a key routes it to its node.
+            var database = _redis.GetDatabase(dbNumber);
             foreach (var key in keys)
             {
                 if (backgroundWorker.CancellationPending)
                 {
                     break;
                 }
-                var redisResult = server.Execute("MEMORY",new object[] { "USAGE",key.Name});
+                var redisResult = database.Execute("MEMORY",new object[] { "USAGE",(RedisKey)key.Name});
                 if(redisResult.Type != ResultType.Error)
                 {
                     results.Add((long)redisResult);
@@ -657,22 +650,14 @@ namespace RedisAssistant.services
         public List<string> KeysEncoding(int dbNumber, List<RedisKeyModel> keys, BackgroundWorker backgroundWorker)
         {
             var results = new List<string>();
-            IServer server;
-            if (!string.IsNullOrEmpty(_serviceName))
-            {
-                server = _redis.GetServer(MasterEndPoint);
-            }
-            else
-            {
-                server = _redis.GetServer(_host, _port);
-            }
+            var database = _redis.GetDatabase(dbNumber);
             foreach (var key in keys)
             {
                 if (backgroundWorker.CancellationPending)
                 {
                     break;
                 }
-                var redisResult = server.Execute("OBJECT", new object[] { "ENCODING", key.Name });
+                var redisResult = database.Execute("OBJECT", new object[] { "ENCODING", (RedisKey)key.Name });
                 if (redisResult.Type != ResultType.Error)
                 {
                     results.Add((string)redisResult);

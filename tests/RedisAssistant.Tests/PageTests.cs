@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using RedisAssistant.CustomControls.Pages;
+using RedisAssistant.Models;
 using RedisAssistant.Services;
 using StackExchange.Redis;
 using Xunit;
@@ -105,6 +109,21 @@ namespace RedisAssistant.Tests
             Assert.All(page.RedisKeyModels, k => Assert.True(k.Size > 0));
             Assert.Equal(page.RedisKeyModels.Sum(k => k.Size), page.TotalMemorySize);
             Assert.False(page.StopAnalysisButtonEnabled);
+        }
+
+        [Fact]
+        public void MemoryAnalysisReadsSizesAndEncodingsInTheDatabaseItBrowses()
+        {
+            // A new connection has selected no database, so this reads database 2 from database 0.
+            var key = Servers.Prefix() + "s";
+            Servers.Db().Multiplexer.GetDatabase(2).StringSet(key, "v");
+            var service = new RedisDetailService(Servers.Standalone);
+            var keys = new List<RedisKeyModel> { new RedisKeyModel { Name = Encoding.UTF8.GetBytes(key) } };
+            var worker = new BackgroundWorker { WorkerSupportsCancellation = true };
+
+            Assert.True(Assert.Single(service.KeysSize(2, keys, worker)) > 0);
+            Assert.Equal(new[] { "embstr" }, service.KeysEncoding(2, keys, worker));
+            service.Close();
         }
     }
 }

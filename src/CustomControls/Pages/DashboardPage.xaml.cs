@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using log4net;
@@ -45,6 +47,7 @@ namespace RedisAssistant.CustomControls.Pages
         private int _timerInterval;
         private double _usedCpuSys;
         private double _usedCpuUser;
+        private int _tickRunning;
 
         public DashboardViewModel DashboardViewModel { get; set; } = new();
 
@@ -385,6 +388,9 @@ namespace RedisAssistant.CustomControls.Pages
         /// </summary>
         private void Circle(object source, System.Timers.ElapsedEventArgs e)
         {
+            // A tick that comes while the previous one still runs, as after a slow fetch, is
+            // skipped, so two ticks never shift the arrays at once.
+            if (Interlocked.Exchange(ref _tickRunning, 1) == 1) return;
             // Any failure in a tick, whether fetching or parsing, stops monitoring instead of
             // repeating the error on every interval.
             var hitErr = false;
@@ -432,18 +438,19 @@ namespace RedisAssistant.CustomControls.Pages
                 DashboardViewModel.Times[DashboardViewModel.Times.Length - 1] = dateTime.ToOADate();
                 Array.Copy(DashboardViewModel.InputKbpsDataPoints, 1, DashboardViewModel.InputKbpsDataPoints, 0,
                     DashboardViewModel.InputKbpsDataPoints.Length - 1);
-                // double.Parse uses the current culture and throws on an empty or malformed value.
-                // That exception ends up in the catch, which stops monitoring.
-                DashboardViewModel.InputKbpsDataPoints[DashboardViewModel.InputKbpsDataPoints.Length - 1] = double.Parse(_monitorRedisModel.RedisStatsModel.InstantaneousInputKbps);
+                // double.Parse reads the server's dot-decimal text in the invariant culture and
+                // throws on an empty or malformed value. That exception ends up in the catch, which
+                // stops monitoring.
+                DashboardViewModel.InputKbpsDataPoints[DashboardViewModel.InputKbpsDataPoints.Length - 1] = double.Parse(_monitorRedisModel.RedisStatsModel.InstantaneousInputKbps, CultureInfo.InvariantCulture);
                 Array.Copy(DashboardViewModel.OutputKbpsDataPoints, 1, DashboardViewModel.OutputKbpsDataPoints, 0,
                     DashboardViewModel.OutputKbpsDataPoints.Length - 1);
-                DashboardViewModel.OutputKbpsDataPoints[DashboardViewModel.OutputKbpsDataPoints.Length - 1] = double.Parse(_monitorRedisModel.RedisStatsModel.InstantaneousOutputKbps);
+                DashboardViewModel.OutputKbpsDataPoints[DashboardViewModel.OutputKbpsDataPoints.Length - 1] = double.Parse(_monitorRedisModel.RedisStatsModel.InstantaneousOutputKbps, CultureInfo.InvariantCulture);
 
                 #endregion
 
                 #region Used CPU Sys Used CPU User
 
-                var usedCpuSys = double.Parse(_monitorRedisModel.RedisCpuModel.UsedCpuSys);
+                var usedCpuSys = double.Parse(_monitorRedisModel.RedisCpuModel.UsedCpuSys, CultureInfo.InvariantCulture);
                 // The CPU values are cumulative seconds, so a rate needs a previous reading. The
                 // first tick, or a stored value of 0, only records the baseline and appends no
                 // point.
@@ -461,7 +468,7 @@ namespace RedisAssistant.CustomControls.Pages
                 // The baseline is updated on every tick, including the first.
                 _usedCpuSys = usedCpuSys;
 
-                var usedCpuUser = double.Parse(_monitorRedisModel.RedisCpuModel.UsedCpuUser);
+                var usedCpuUser = double.Parse(_monitorRedisModel.RedisCpuModel.UsedCpuUser, CultureInfo.InvariantCulture);
                 if (_usedCpuUser > 0)
                 {
                     var msOpsUser = (usedCpuUser * 1000 - _usedCpuUser * 1000) * 1000 / TimerInterval;
@@ -479,14 +486,14 @@ namespace RedisAssistant.CustomControls.Pages
 
                 Array.Copy(DashboardViewModel.OpsPerSecondDataPoints, 1, DashboardViewModel.OpsPerSecondDataPoints, 0,
                     DashboardViewModel.OpsPerSecondDataPoints.Length - 1);
-                DashboardViewModel.OpsPerSecondDataPoints[DashboardViewModel.OpsPerSecondDataPoints.Length - 1] = double.Parse(_monitorRedisModel.RedisStatsModel.InstantaneousOpsPerSec);
+                DashboardViewModel.OpsPerSecondDataPoints[DashboardViewModel.OpsPerSecondDataPoints.Length - 1] = double.Parse(_monitorRedisModel.RedisStatsModel.InstantaneousOpsPerSec, CultureInfo.InvariantCulture);
                 #endregion
 
                 #region Connected Clients
 
                 Array.Copy(DashboardViewModel.ConnectedClientsDataPoints, 1,
                     DashboardViewModel.ConnectedClientsDataPoints, 0, DashboardViewModel.ConnectedClientsDataPoints.Length - 1);
-                DashboardViewModel.ConnectedClientsDataPoints[DashboardViewModel.ConnectedClientsDataPoints.Length - 1] = double.Parse(_monitorRedisModel.RedisClientModel.ConnectedClients);
+                DashboardViewModel.ConnectedClientsDataPoints[DashboardViewModel.ConnectedClientsDataPoints.Length - 1] = double.Parse(_monitorRedisModel.RedisClientModel.ConnectedClients, CultureInfo.InvariantCulture);
 
                 #endregion
 
@@ -779,6 +786,8 @@ namespace RedisAssistant.CustomControls.Pages
                 // thread until the redraw finishes.
                 Application.Current.Dispatcher.Invoke(RefreshPlot);
             }
+
+            Interlocked.Exchange(ref _tickRunning, 0);
         }
 
         /// <summary>
