@@ -34,16 +34,10 @@ namespace RedisAssistant.services
             get
             {
                 var endPoints = _redis.GetEndPoints();
-                var master = (from ep in endPoints
-                              let server = _redis.GetServer(ep)
-                              where server.IsConnected && !server.IsReplica
-                              select ep).FirstOrDefault();
-                if (master != null)
-                {
-                    return master;
-                }
-
-                return null;
+                return (from ep in endPoints
+                        let server = _redis.GetServer(ep)
+                        where server.IsConnected && !server.IsReplica
+                        select ep).FirstOrDefault();
             }
         }
 
@@ -55,11 +49,10 @@ namespace RedisAssistant.services
                 // configured ones. This lets cluster masters found after connecting be counted and
                 // paged.
                 var endPoints = _redis.GetEndPoints(false);
-                var masters = (from ep in endPoints
-                               let server = _redis.GetServer(ep)
-                               where server.IsConnected && !server.IsReplica
-                               select ep).ToList();
-                return masters;
+                return (from ep in endPoints
+                        let server = _redis.GetServer(ep)
+                        where server.IsConnected && !server.IsReplica
+                        select ep).ToList();
             }
         }
 
@@ -254,7 +247,7 @@ namespace RedisAssistant.services
             var newCursor = -1L;
             // This is set only when the loop stops early at a batch boundary. It alone decides
             // whether a resume cursor is returned.
-            var metRedisLibPageSizeBug = false;
+            var stoppedEarly = false;
             var resultCursor = result as IScanningCursor;
             foreach (var member in result)
             {
@@ -262,12 +255,12 @@ namespace RedisAssistant.services
                 // the reported cursor means a new server batch has begun. Stopping only at that
                 // boundary, once pageSize items are held, lets the caller resume from that cursor
                 // without skipping or repeating fields.
-                if (resultCursor != null && cursor != (long)resultCursor.Cursor)
+                if (resultCursor != null && cursor != resultCursor.Cursor)
                 {
-                    cursor = newCursor = (long)resultCursor.Cursor;
+                    cursor = newCursor = resultCursor.Cursor;
                     if (hashItems.Count >= pageSize)
                     {
-                        metRedisLibPageSizeBug = true;
+                        stoppedEarly = true;
                         break;
                     }
                 }
@@ -276,20 +269,20 @@ namespace RedisAssistant.services
 
             // The return is -1 when the enumeration ran to the end, so the caller treats -1 as "no
             // more pages", not as a cursor to send back.
-            return metRedisLibPageSizeBug ? newCursor : -1;
+            return stoppedEarly ? newCursor : -1;
         }
 
         public string PageStream(int dbNumber, byte[] key, string cursor, int pageSize, List<StreamItem> streamItems)
         {
             var database = _redis.GetDatabase(dbNumber);
-            var isFirstCursorZero = true;
+            var includeFirstEntry = true;
             // A cursor prefixed with "(" resumes after an already shown entry. The prefix is
             // stripped and the first returned entry is skipped, because the range start is
             // inclusive.
             if (cursor.StartsWith("("))
             {
                 cursor = cursor.Substring(1);
-                isFirstCursorZero = false;
+                includeFirstEntry = false;
             }
             // The range is inclusive on both ends, so a resumed page returns the last shown id
             // again as result[0]. That entry is dropped below, so such a page yields at most
@@ -298,7 +291,7 @@ namespace RedisAssistant.services
     
             for (int i = 0; i < result.Length; i++)
             {
-                if (isFirstCursorZero || i != 0)
+                if (includeFirstEntry || i != 0)
                 {
                     var streamEntry = result[i];
                     var value = new Dictionary<string, object>();
@@ -366,11 +359,7 @@ namespace RedisAssistant.services
             var database = _redis.GetDatabase(dbNumber);
             // The member is looked up as it is, so glob characters such as * or ? in it match
             // nothing else.
-            if (database.SetContains(key, setItem))
-            {
-                return true;
-            }
-            return false;
+            return database.SetContains(key, setItem);
         }
 
         /// <summary>
@@ -379,11 +368,7 @@ namespace RedisAssistant.services
         public bool ZSetItemExist(int dbNumber, byte[] key, byte[] zsetItem)
         {
             var database = _redis.GetDatabase(dbNumber);
-            if (database.SortedSetScore(key, zsetItem) != null)
-            {
-                return true;
-            }
-            return false;
+            return database.SortedSetScore(key, zsetItem) != null;
         }
 
         public long PageSets(int dbNumber, byte[] key, long cursor, int pageSize, List<SetItem> setItems, string pattern = "*")
@@ -395,25 +380,25 @@ namespace RedisAssistant.services
             var database = _redis.GetDatabase(dbNumber);
             var result = database.SetScan(key, pattern: pattern, pageSize: pageSize, cursor: cursor);
             var newCursor = -1L;
-            var metRedisLibPageSizeBug = false;
+            var stoppedEarly = false;
             var resultCursor = result as IScanningCursor;
             foreach (var member in result)
             {
                 // This uses the same batch-boundary rule as PageHKeys. Here the cast assumes the
                 // scan result always implements IScanningCursor.
-                if (cursor != (long)resultCursor.Cursor)
+                if (cursor != resultCursor.Cursor)
                 {
-                    cursor = newCursor = (long)resultCursor.Cursor;
+                    cursor = newCursor = resultCursor.Cursor;
                     if (setItems.Count >= pageSize)
                     {
-                        metRedisLibPageSizeBug = true;
+                        stoppedEarly = true;
                         break;
                     }
                 }
                 setItems.Add(new SetItem { Value = member });
             }
 
-            return metRedisLibPageSizeBug ? newCursor : -1;
+            return stoppedEarly ? newCursor : -1;
         }
         public long PageLists(int dbNumber, byte[] key, long cursor, int pageSize, List<ListItem> listItems)
         {
@@ -440,18 +425,18 @@ namespace RedisAssistant.services
             var database = _redis.GetDatabase(dbNumber);
             var result = database.SortedSetScan(key, pattern: pattern, pageSize: pageSize, cursor: cursor);
             var newCursor = -1L;
-            var metRedisLibPageSizeBug = false;
+            var stoppedEarly = false;
             var resultCursor = result as IScanningCursor;
             foreach (var member in result)
             {
                 // This uses the same batch-boundary rule as PageHKeys. Items are collected until a
                 // new server cursor appears after pageSize items are held.
-                if (cursor != (long)resultCursor.Cursor)
+                if (cursor != resultCursor.Cursor)
                 {
-                    cursor = newCursor = (long)resultCursor.Cursor;
+                    cursor = newCursor = resultCursor.Cursor;
                     if (zSetItems.Count >= pageSize)
                     {
-                        metRedisLibPageSizeBug = true;
+                        stoppedEarly = true;
                         break;
                     }
                 }
@@ -462,7 +447,7 @@ namespace RedisAssistant.services
                 LoadLonLat(dbNumber, key, zSetItems);
             }
                 
-            return metRedisLibPageSizeBug ? newCursor : -1;
+            return stoppedEarly ? newCursor : -1;
         }
 
         public byte[] StringValue(int dbNumber, byte[] key)
@@ -497,19 +482,19 @@ namespace RedisAssistant.services
             var database = _redis.GetDatabase(dbNumber);
             var result = server.Keys(dbNumber, pattern: searchKey, pageSize: pageSize, cursor: cursor);
             var newCursor = -1L;
-            var metRedisLibPageSizeBug = false;
+            var stoppedEarly = false;
             var resultCursor = result as IScanningCursor;
             foreach (var member in result)
             {
                 // The batch-boundary check counts only keys added by this call, from
                 // outKeysStartIndex on. In cluster mode, outKeys already holds keys from earlier
                 // nodes.
-                if (resultCursor != null && cursor != (long)resultCursor.Cursor)
+                if (resultCursor != null && cursor != resultCursor.Cursor)
                 {
-                    cursor = newCursor = (long)resultCursor.Cursor;
+                    cursor = newCursor = resultCursor.Cursor;
                     if (outKeys.Count - outKeysStartIndex >= pageSize)
                     {
-                        metRedisLibPageSizeBug = true;
+                        stoppedEarly = true;
                         break;
                     }
                 }
@@ -524,8 +509,7 @@ namespace RedisAssistant.services
             var i = 0;
             foreach (var tmpKey in tmpKeys)
             {
-                var task = batch.KeyTypeAsync(tmpKey);
-                tasks[i++] = task;
+                tasks[i++] = batch.KeyTypeAsync(tmpKey);
             }
 
             // Commands queued on a batch are not sent until Execute. Waiting on the tasks before
@@ -563,7 +547,7 @@ namespace RedisAssistant.services
                 }
                 i++;
             }
-            return metRedisLibPageSizeBug ? newCursor : -1;
+            return stoppedEarly ? newCursor : -1;
         }
 
         /// <summary>
@@ -577,15 +561,15 @@ namespace RedisAssistant.services
             // Masters are sorted by their string form so that EndPointIndex stays stable between
             // calls while the node set is unchanged.
             endPoints.Sort((p1, p2) => string.Compare(p1.ToString(), p2.ToString(), StringComparison.Ordinal));
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             foreach (var item in endPoints)
             {
                 if(item is IPEndPoint endpoint)
                 {
-                    sb.Append(endpoint.ToString() + ",");
+                    sb.Append(endpoint + ",");
                 }         
             }
-            Log.Info($"Cluster master node address: {sb.ToString()}");
+            Log.Info($"Cluster master node address: {sb}");
             if (cursors == null)
             {
                 cursors = new Dictionary<EndPoint, long>();
@@ -606,14 +590,14 @@ namespace RedisAssistant.services
                 {
                     int outKeysStartIndex = outKeys.Count;
                     // Cluster nodes only have database 0, so dbNumber is fixed at 0 here.
-                    var tmpCursor = PageKeys(0, cursor, pageSize, outKeys, searchKey, endPoint);
-                    var buildingEndPointIndex = endPoints.IndexOf(endPoint);
+                    var nextCursor = PageKeys(0, cursor, pageSize, outKeys, searchKey, endPoint);
+                    var endPointIndex = endPoints.IndexOf(endPoint);
                     for (int i = outKeysStartIndex; i < outKeys.Count; i++)
                     {
                         outKeys[i].EndPoint = endPoint.ToString();
-                        outKeys[i].EndPointIndex = buildingEndPointIndex;
+                        outKeys[i].EndPointIndex = endPointIndex;
                     }
-                    cursors[endPoint] = tmpCursor;
+                    cursors[endPoint] = nextCursor;
                 }
             }
 
@@ -925,7 +909,7 @@ namespace RedisAssistant.services
                 // and keeps each quoted token with its quotes so they can be stripped below. A
                 // quote of one kind inside the other kind is treated as plain text.
                 command = command.Trim();
-                List<string> stack = new List<string>();
+                List<string> tokens = new List<string>();
                 int singleQuoteCount = 0;
                 int doubleQuoteCount = 0;
                 int start = 0;
@@ -942,7 +926,7 @@ namespace RedisAssistant.services
                             doubleQuoteCount++;
                             if (doubleQuoteCount % 2 == 0)
                             {
-                                stack.Add(command.Substring(start, end - start + 1));
+                                tokens.Add(command.Substring(start, end - start + 1));
                             }
                             start = end;
                         }
@@ -954,7 +938,7 @@ namespace RedisAssistant.services
                             singleQuoteCount++;
                             if (singleQuoteCount % 2 == 0)
                             {
-                                stack.Add(command.Substring(start, end - start + 1));
+                                tokens.Add(command.Substring(start, end - start + 1));
                             }
                             start = end;
                         }
@@ -976,11 +960,11 @@ namespace RedisAssistant.services
                                 // on the separating space, which is excluded.
                                 if (end == command.Length - 1)
                                 {
-                                    stack.Add(command.Substring(start, end - start + 1));
+                                    tokens.Add(command.Substring(start, end - start + 1));
                                 }
                                 else
                                 {
-                                    stack.Add(command.Substring(start, end - start));
+                                    tokens.Add(command.Substring(start, end - start));
                                 }
                                 start = end;
                             }
@@ -994,23 +978,23 @@ namespace RedisAssistant.services
                     return RedisResult.Create("ERR grammatical error", ResultType.Error);
                 }
 
-                if (stack.Count > 0)
+                if (tokens.Count > 0)
                 {
-                    var args = new string[stack.Count - 1];
-                    var cmd = stack[0];
-                    for (var i = 1; i < stack.Count; i++)
+                    var args = new string[tokens.Count - 1];
+                    var cmd = tokens[0];
+                    for (var i = 1; i < tokens.Count; i++)
                     {
-                        if (stack[i].StartsWith("\"") && stack[i].EndsWith("\""))
+                        if (tokens[i].StartsWith("\"") && tokens[i].EndsWith("\""))
                         {
-                            args[i - 1] = stack[i].Substring(1, stack[i].Length - 2);
+                            args[i - 1] = tokens[i].Substring(1, tokens[i].Length - 2);
                         }
-                        else if (stack[i].StartsWith("'") && stack[i].EndsWith("'"))
+                        else if (tokens[i].StartsWith("'") && tokens[i].EndsWith("'"))
                         {
-                            args[i - 1] = stack[i].Substring(1, stack[i].Length - 2);
+                            args[i - 1] = tokens[i].Substring(1, tokens[i].Length - 2);
                         }
                         else
                         {
-                            args[i - 1] = stack[i];
+                            args[i - 1] = tokens[i];
                         }
                     }
 
@@ -1107,9 +1091,9 @@ namespace RedisAssistant.services
                         : _redis.GetServer(_host, _port);
             // Loading caches the script on the chosen server only. The hex SHA1 returned is what
             // Evalsha expects.
-            var s = StackExchange.Redis.LuaScript.Prepare(luaScript);
-            var endpoint = s.Load(server);
-            return Common.ToHexString(endpoint.Hash);
+            var script = LuaScript.Prepare(luaScript);
+            var loadedScript = script.Load(server);
+            return Common.ToHexString(loadedScript.Hash);
         }
         public RedisResult Evalsha(int dbNumber, string hash, string[] keys, string[] args)
         {
