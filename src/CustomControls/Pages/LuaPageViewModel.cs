@@ -69,14 +69,14 @@ namespace RedisAssistant.CustomControls.Pages
         /// </summary>
         private void _bgEvalLuaBackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            object[] params1 = (object[])e.Argument;
+            object[] parameters = (object[])e.Argument;
 
-            ServerTabViewModel serverTabViewModel = (ServerTabViewModel)params1[0];
-            string type = (string)params1[1];
-            string luaScriptText = (string)params1[2];
-            TextEditor luaOutEditor = (TextEditor)params1[3];
-            string[] keys = (string[])params1[4];
-            string[] args = (string[])params1[5];
+            ServerTabViewModel serverTabViewModel = (ServerTabViewModel)parameters[0];
+            string type = (string)parameters[1];
+            string luaScriptText = (string)parameters[2];
+            TextEditor luaOutEditor = (TextEditor)parameters[3];
+            string[] keys = (string[])parameters[4];
+            string[] args = (string[])parameters[5];
 
             try
             {
@@ -94,8 +94,8 @@ namespace RedisAssistant.CustomControls.Pages
                     case "ScriptLoad":
                         // Script load returns the digest as a plain string rather than a
                         // RedisResult; OutputResult accepts both.
-                        string result2 = serverTabViewModel.RedisDetailService.ScriptLoad(serverTabViewModel.SelectedDbNumber, luaScriptText);
-                        _bgEvalLuaBackgroundWorker.ReportProgress(1, new object[] { serverTabViewModel, luaOutEditor, result2 });
+                        string digest = serverTabViewModel.RedisDetailService.ScriptLoad(serverTabViewModel.SelectedDbNumber, luaScriptText);
+                        _bgEvalLuaBackgroundWorker.ReportProgress(1, new object[] { serverTabViewModel, luaOutEditor, digest });
                         break;
                     case "EvalSha":
                         // For EvalSha the editor text is treated as the script digest, not as the
@@ -185,9 +185,9 @@ namespace RedisAssistant.CustomControls.Pages
                 if (redisResultArr != null)
                 {
                     tabCount++;
-                    foreach (var redisResult1 in redisResultArr)
+                    foreach (var item in redisResultArr)
                     {
-                        GetRedisResultContent(redisResult1, res, tabCount);
+                        GetRedisResultContent(item, res, tabCount);
                     }
                 }
                 else
@@ -212,7 +212,7 @@ namespace RedisAssistant.CustomControls.Pages
                 }
                 else
                 {
-                    res.Append($"(nil)\n");
+                    res.Append("(nil)\n");
                 }
             }
         }

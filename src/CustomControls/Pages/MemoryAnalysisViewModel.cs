@@ -103,7 +103,7 @@ namespace RedisAssistant.CustomControls.Pages
                                     break;
                                 }
 
-                                List<RedisKeyModel> redisKeyModels = _getRedisKeyModels(serverTabViewModel, glob);
+                                List<RedisKeyModel> redisKeyModels = GetRedisKeyModels(serverTabViewModel, glob);
                                 _bgGetMemoryUsageBackgroundWorker.ReportProgress(1, redisKeyModels);
                             }
                         }
@@ -156,7 +156,7 @@ namespace RedisAssistant.CustomControls.Pages
         /// results. TotalMemorySize is raised from the worker thread and relies on SetField for
         /// change notification.
         /// </summary>
-        private List<RedisKeyModel> _getRedisKeyModels(ServerTabViewModel serverTabViewModel, string glob = null)
+        private List<RedisKeyModel> GetRedisKeyModels(ServerTabViewModel serverTabViewModel, string glob = null)
         {
             if (string.IsNullOrEmpty(glob))
             {

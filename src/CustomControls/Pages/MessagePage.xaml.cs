@@ -236,10 +236,10 @@ namespace RedisAssistant.CustomControls.Pages
             {
                 try
                 {
-                    var allKeys = serverTabViewModel.RedisDetailService.AllChannels();
+                    var channels = serverTabViewModel.RedisDetailService.AllChannels();
                     // The percentage is not used; the list travels in UserState so it is turned
                     // into models on the UI thread.
-                    _bgRefreshChannelsBackgroundWorker.ReportProgress(1, allKeys);
+                    _bgRefreshChannelsBackgroundWorker.ReportProgress(1, channels);
                 }
                 catch (Exception ex)
                 {
@@ -251,17 +251,17 @@ namespace RedisAssistant.CustomControls.Pages
         private void _bgRefreshChannelsBackgroundWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             // A result that is not a List<string> leaves the current channel list untouched.
-            if (e.UserState is List<string> allKeys)
+            if (e.UserState is List<string> channels)
             {
                 // Ordinal comparison gives a fixed, culture-independent order, e.g. "B" sorts
                 // before "a". The list sent from the worker is sorted in place on the UI thread.
-                allKeys.Sort((x, y) => string.Compare(x, y, StringComparison.Ordinal));
+                channels.Sort((x, y) => string.Compare(x, y, StringComparison.Ordinal));
                 // Cleared only once a new list has arrived, so a failed refresh keeps the previous
                 // channels on screen.
                 ChannelModels.Clear();
-                foreach (string key in allKeys)
+                foreach (var channel in channels)
                 {
-                    ChannelModels.Add(new ChannelModel { Name = key });
+                    ChannelModels.Add(new ChannelModel { Name = channel });
                 }
             }
         }
