@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
@@ -26,7 +27,7 @@ namespace RedisAssistant.Views
         /// This cache is static, so it is shared by every instance of this window and lasts for the
         /// whole process. Entries are added or replaced here and are never removed.
         /// </summary>
-        public static readonly System.Collections.Generic.Dictionary<string, Page> Pages = new System.Collections.Generic.Dictionary<string, Page>();
+        public static readonly Dictionary<string, Page> Pages = new Dictionary<string, Page>();
 
         public MainWindowForTreeView()
         {
@@ -90,7 +91,7 @@ namespace RedisAssistant.Views
         {
             try
             {
-                System.Windows.Rect rect = Properties.Settings.Default.WindowPosition;
+                Rect rect = Properties.Settings.Default.WindowPosition;
                 // A zero width or height means no bounds were stored, so the window falls back to
                 // the default size, centered on screen.
                 if (rect.Width == 0 || rect.Height == 0)
@@ -222,8 +223,7 @@ namespace RedisAssistant.Views
                     {
                         if (e.Key == Key.Return)
                         {
-                            string pattern = textBox.Text;
-                            serverTabViewModel.LoadKeys(true, pattern);
+                            serverTabViewModel.LoadKeys(true, textBox.Text);
                         }
                         else if (e.Key == Key.Escape)
                         {
@@ -428,13 +428,13 @@ namespace RedisAssistant.Views
 
 
         /// <summary>
-        /// Despite the name, the sender is a Grid. Inline rename starts only on a double click,
+        /// The sender is the key's Grid. Inline rename starts only on a double click,
         /// only when Role is exactly "master", and not while keys are loading. A Tag of false
         /// blocks it, and a Tag that is not a bool does not.
         /// </summary>
         private void TextBlock_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            if (sender is Grid textBlock)
+            if (sender is Grid grid)
             {
                 if (_mainViewModel.SelectedIndex >= 0 && _mainViewModel.SelectedIndex < _mainViewModel.TabViewModels.Count)
                 {
@@ -454,7 +454,7 @@ namespace RedisAssistant.Views
                                 return;
                             }
 
-                            if (textBlock.Tag is bool b)
+                            if (grid.Tag is bool b)
                             {
                                 if (!b)
                                 {
@@ -465,7 +465,7 @@ namespace RedisAssistant.Views
 
                             // The edit box is found by its logical name "TextBox" inside the grid.
                             // Without such a child, nothing happens and the event is not handled.
-                            if (LogicalTreeHelper.FindLogicalNode(textBlock, "TextBox") is TextBox textBox)
+                            if (LogicalTreeHelper.FindLogicalNode(grid, "TextBox") is TextBox textBox)
                             {
                                 textBox.Visibility = Visibility.Visible;
                                 Keyboard.Focus(textBox);
@@ -566,7 +566,7 @@ namespace RedisAssistant.Views
         {
             if (sender is TabControl tabControl)
             {
-                if (tabControl.Tag is System.Windows.Controls.Frame frame)
+                if (tabControl.Tag is Frame frame)
                 {
                     // Tab index 5 of the function tab control is the one whose frame hosts the
                     // dashboard. Other indexes do not navigate the frame.
@@ -585,8 +585,7 @@ namespace RedisAssistant.Views
                                     Pages[key] = new DashboardPage(serverTabViewModel);
                                 }
 
-                                Page page = Pages[key];
-                                frame.Navigate(page);
+                                frame.Navigate(Pages[key]);
                             }
                         }
                     }
