@@ -9,7 +9,6 @@ using RedisAssistant.Models;
 using RedisAssistant.Properties;
 using RedisAssistant.Services;
 using RedisAssistant.Utils;
-using RedisAssistant.Views;
 using RedisAssistant.ViewModels;
 using System.ComponentModel;
 using log4net;
@@ -590,8 +589,7 @@ public class CopyKeyViewModel : INotifyPropertyChanged, IDisposable
         // replaces it.
         if (!IsCancelCopy)
         {
-            var message = (string)e.UserState!;
-            Message = message;
+            Message = (string)e.UserState!;
             // The color is assigned only when it differs, which avoids a redundant change
             // notification for every key.
             if (MessageColor != _successColor)

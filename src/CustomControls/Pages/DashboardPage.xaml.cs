@@ -429,7 +429,7 @@ namespace RedisAssistant.CustomControls.Pages
                         ? "100%"
                         : $"{hits * 100 / (misses + hits)}%";
 
-                #region Input & Output Kpbs
+                #region Input & Output Kbps
 
                 // The oldest slot is dropped by copying left by one, and the newest sample goes
                 // into the last slot. Times must be shifted together with every series plotted
